@@ -13,6 +13,6 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
         /// clear one, with values clamped in between.
         /// </summary>
         public Color ColorWithTransparency =>
-            new(Color.R, Color.G, Color.B) * Calc.ClampedMap(Transparency, 1f, 0f);
+            new Color(Color.R, Color.G, Color.B) * Calc.ClampedMap(Transparency, 1f, 0f);
     }
 }
