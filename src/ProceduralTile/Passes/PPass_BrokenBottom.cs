@@ -36,15 +36,15 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
 
             if (tile.Definition.ConLeft == false)
             {
-                // Lowering the height cuts deeper, so the left corner is rounded off.
+                // Lowering the height cuts deeper, so the open corner is rounded off; the right mirrors the left.
                 heights[0] -= 2;
                 heights[1] -= 1;
             }
 
             if (tile.Definition.ConRight == false)
             {
-                heights[7] -= -2;
-                heights[6] -= -1;
+                heights[7] -= 2;
+                heights[6] -= 1;
             }
 
             for (int x = 0; x < 8; x++)
