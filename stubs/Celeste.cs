@@ -160,12 +160,11 @@ namespace Celeste
     {
         private readonly BinaryPacker.Element element;
         public string Name => element.Name;
-        public LevelData Level;
         public Vector2 Position => new(element.AttrFloat("x"), element.AttrFloat("y"));
         public int Width => element.AttrInt("width");
         public int Height => element.AttrInt("height");
 
-        public EntityData(BinaryPacker.Element element, LevelData level) { this.element = element; Level = level; }
+        public EntityData(BinaryPacker.Element element) { this.element = element; }
 
         public string Attr(string key, string defaultValue = "") => element.Attr(key, defaultValue);
         public float Float(string key, float defaultValue = 0f) => element.AttrFloat(key, defaultValue);
@@ -188,9 +187,9 @@ namespace Celeste
             foreach (BinaryPacker.Element list in data.Children)
                 foreach (BinaryPacker.Element e in list.Children)
                 {
-                    if (list.Name == "triggers") Triggers.Add(new EntityData(e, this));
+                    if (list.Name == "triggers") Triggers.Add(new EntityData(e));
                     else if (e.Name == "player") Spawns.Add(new Vector2(Bounds.X + e.AttrFloat("x"), Bounds.Y + e.AttrFloat("y")));
-                    else Entities.Add(new EntityData(e, this));
+                    else Entities.Add(new EntityData(e));
                 }
         }
     }
@@ -298,7 +297,7 @@ namespace Celeste
         }
 
         /// <summary>Runs the BeforeRenderHooks, then draws the backdrops and the entities but the HUD to the back buffer.</summary>
-        public override void Render()
+        public void Render()
         {
             foreach (BeforeRenderHook hook in Entities.SelectMany(e => e.Components).OfType<BeforeRenderHook>().ToArray())
                 hook.Callback();

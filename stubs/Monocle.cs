@@ -64,8 +64,6 @@ namespace Monocle
                 if (entity.Active) entity.Update();
             Entities.UpdateLists();
         }
-
-        public virtual void Render() => Entities.RenderExcept(0);
     }
 
     public class EntityList : IEnumerable<Entity>
@@ -209,14 +207,12 @@ namespace Monocle
 
     public class VirtualTexture
     {
-        public string Name { get; }
         public Texture2D Texture { get; }
         public Texture2D Texture_Safe => Texture;
         public int Width => Texture.Width;
         public int Height => Texture.Height;
         public VirtualTexture(string name, int width, int height, Color color)
         {
-            Name = name;
             Texture = new Texture2D(width, height) { Name = name };
             Texture.SetData(Enumerable.Repeat(color, width * height).ToArray());
         }
@@ -230,13 +226,9 @@ namespace Monocle
 
     public class VirtualRenderTarget
     {
-        public string Name { get; }
         public RenderTarget2D Target { get; }
-        public int Width => Target.Width;
-        public int Height => Target.Height;
         public VirtualRenderTarget(string name, int width, int height)
         {
-            Name = name;
             Target = new RenderTarget2D(width, height) { Name = name };
         }
         public void Dispose() => Target.Dispose();

@@ -138,8 +138,7 @@ namespace Microsoft.Xna.Framework.Graphics
     {
         public readonly List<SpriteDraw> Drawn = new();
         public RenderTarget2D(int width, int height) : base(width, height) { }
-        public bool IsDisposed { get; private set; }
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() => Drawn.Clear();
     }
 
     public class GraphicsDevice
@@ -176,7 +175,7 @@ namespace Microsoft.Xna.Framework.Graphics
     {
         private readonly GraphicsDevice device;
         public SpriteBatch(GraphicsDevice device) { this.device = device; }
-        public bool Begun { get; private set; }
+        private bool Begun;
         public void Begin(SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState, Effect effect = null, Matrix? transformMatrix = null)
         {
             if (Begun) throw new InvalidOperationException("Begin cannot be called again until End has been called.");

@@ -49,13 +49,19 @@ namespace evmeTor.Tests
         public static string Trail(string attributes) => $"<evmeTor_x002F_VelocityTrail {attributes}/>";
 
         /// <summary>Room a (0..1600, spawn at 40,100) beside room b (1600..1920), with the given stylegrounds and triggers in a.</summary>
-        public static Level LoadMap(string backgrounds, string triggers = "") => LevelLoader.Load(WriteFile($@"<Map>
+        public static Level LoadMap(string backgrounds, string triggers = "")
+        {
+            string map = WriteFile($@"<Map>
   <levels>
     <level name=""a"" x=""0"" y=""0"" width=""1600"" height=""180""><entities><player x=""40"" y=""100""/></entities><triggers>{triggers}</triggers></level>
     <level name=""b"" x=""1600"" y=""0"" width=""320"" height=""180""><entities/></level>
   </levels>
   <Style><Backgrounds>{backgrounds}</Backgrounds></Style>
-</Map>"));
+</Map>");
+            Level level = LevelLoader.Load(map);
+            File.Delete(map);
+            return level;
+        }
 
         public static Player PlayerOf(Level level) => level.Entities.OfType<Player>().First();
         public static VelocityTrail[] Trails(Level level) => level.Background.GetEach<VelocityTrail>().ToArray();
