@@ -36,7 +36,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
 
             if (tile.Definition.ConLeft == false)
             {
-                // Lowering the height cuts deeper, so the open corner is rounded off; the right mirrors the left.
+                // Lowering the height cuts deeper, so the left corner is rounded off.
                 heights[0] -= 2;
                 heights[1] -= 1;
             }
