@@ -144,7 +144,7 @@ namespace Microsoft.Xna.Framework.Graphics
     public class GraphicsDevice
     {
         [DllImport("FNA3D")] private static extern IntPtr FNA3D_CreateDevice();
-        [DllImport("FNA3D")] private static extern void FNA3D_GetDrawStats(IntPtr device, out int draws, out int litVertices, out int badDraws);
+        [DllImport("FNA3D")] private static extern void FNA3D_GetDrawStats(IntPtr device, out int draws, out int litVertices, out int badDraws, out int liveBuffers);
 
         // FNA keeps its native device here; FNA3DHelper reflects on it.
         private readonly IntPtr GLDevice = FNA3D_CreateDevice();
@@ -163,11 +163,11 @@ namespace Microsoft.Xna.Framework.Graphics
         // FNA pushes its blend and rasterizer state to FNA3D here; the stand-in device has no state to push.
         private void ApplyState() { }
 
-        /// <summary>What the native device counted: meshes drawn, their vertices with a visible colour, and draws it refused.</summary>
-        public (int Draws, int LitVertices, int BadDraws) DrawStats()
+        /// <summary>What the native device counted: meshes drawn, their vertices with a visible colour, draws it refused, and buffers not yet disposed.</summary>
+        public (int Draws, int LitVertices, int BadDraws, int LiveBuffers) DrawStats()
         {
-            FNA3D_GetDrawStats(GLDevice, out int draws, out int lit, out int bad);
-            return (draws, lit, bad);
+            FNA3D_GetDrawStats(GLDevice, out int draws, out int lit, out int bad, out int live);
+            return (draws, lit, bad, live);
         }
     }
 

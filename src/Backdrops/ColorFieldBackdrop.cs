@@ -165,7 +165,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
 
             /// <summary>
             /// Keeps every chunk that lies in both the old and the new range, at its new array
-            /// index. Chunks outside the new range are dropped from the array.
+            /// index. Chunks outside the new range are disposed.
             /// </summary>
             private void ResizeInternal(int newMinChunkXAbsolute, int newMinChunkYAbsolute, int newMaxChunkXAbsolute, int newMaxChunkYAbsolute)
             {
@@ -185,8 +185,12 @@ namespace Celeste.Mod.evmeTor.Backdrops
                         if (oldChunkY < 0 || oldChunkY >= numChunksY)
                             continue;
                         newChunks[i, j] = chunks[oldChunkX, oldChunkY];
+                        chunks[oldChunkX, oldChunkY] = null;
                     }
                 }
+                // What is left in the old array lies outside the new range.
+                foreach (Chunk c in chunks)
+                    c?.Dispose();
                 // Bounds are updated only after copying, because the old offsets and numChunksX/Y
                 // must still describe the old array during the loop.
                 minChunkXAbsolute = newMinChunkXAbsolute;
@@ -310,7 +314,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
                         {
                             // Reads the neighbours' dirty flags, which each neighbour clears in
                             // its own Render. Neighbours at higher x or y are rendered later in
-                            // this loop.
+                            // this loop, so their colours are taken from their nodes.
                             chunk.UpdateConnectionVerts(
                                 right ? chunks[x + 1, y] : null,
                                 below ? chunks[x, y + 1] : null,
@@ -455,8 +459,8 @@ namespace Celeste.Mod.evmeTor.Backdrops
             }
 
             /// <summary>
-            /// Copies whole vertices (position and colour) from the neighbour's first column or row
-            /// into this chunk's last column or row, so the seams meet.
+            /// Copies the colours of the neighbour's first column or row of nodes into this chunk's
+            /// last column or row of vertices, so the seams meet. The positions are set once.
             /// </summary>
             internal void UpdateConnectionVerts(Chunk right, Chunk below, Chunk diagonal)
             {
@@ -464,28 +468,25 @@ namespace Celeste.Mod.evmeTor.Backdrops
                 if (right != null && right.dirty)
                 {
                     // Update any vertices in our mesh that would be shared with the right chunk
-                    VertexPositionColor[] rvert = right.mesh.Vertices;
                     for (int y = 0; y < size; y++)
                     {
-                        verts[IdxNode2Vert(size, y)] = rvert[right.IdxNode2Vert(0, y)];
+                        verts[IdxNode2Vert(size, y)].Color = right.data[0, y].Color;
                     }
                     mesh.NotifyVerticesUpdated();
                 }
                 if (below != null && below.dirty)
                 {
                     // Update any vertices in our mesh that would be shared with the chunk below (higher Y)
-                    VertexPositionColor[] bvert = below.mesh.Vertices;
                     for (int x = 0; x < size; x++)
                     {
-                        verts[IdxNode2Vert(x, size)] = bvert[below.IdxNode2Vert(x, 0)];
+                        verts[IdxNode2Vert(x, size)].Color = below.data[x, 0].Color;
                     }
                     mesh.NotifyVerticesUpdated();
                 }
                 if (diagonal != null && diagonal.dirty)
                 {
                     // Update any vertices in our mesh that would be shared with the chunk below-right
-                    VertexPositionColor[] dvert = diagonal.mesh.Vertices;
-                    verts[IdxNode2Vert(size, size)] = dvert[diagonal.IdxNode2Vert(0, 0)];
+                    verts[IdxNode2Vert(size, size)].Color = diagonal.data[0, 0].Color;
                     mesh.NotifyVerticesUpdated();
                 }
             }

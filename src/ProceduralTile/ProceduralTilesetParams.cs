@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework;
 using Monocle;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml;
 
@@ -112,9 +113,8 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             string val = GetRaw(name);
             if (string.IsNullOrEmpty(val)) return dflt;
 
-            // The parse uses the current culture, so the decimal separator depends on the
-            // machine's locale.
-            if (float.TryParse(val, out float num))
+            // The decimal separator is '.', whatever the machine's locale.
+            if (float.TryParse(val, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float num))
                 return num;
             else
             {

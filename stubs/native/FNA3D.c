@@ -1,6 +1,6 @@
 /* Stand-in for the native FNA3D library: the buffer and draw functions the mod calls. Buffers are kept in
- * memory; a draw is checked against its buffers and counted instead of rendered, together with how many of
- * its vertices have a visible colour. */
+ * memory and counted while alive; a draw is checked against its buffers and counted instead of rendered,
+ * together with how many of its vertices have a visible colour. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -9,21 +9,23 @@ typedef struct { int offset, format, usage, usageIndex; } VertexElement;
 typedef struct { int vertexStride, elementCount; VertexElement *elements; } VertexDeclaration;
 typedef struct { void *vertexBuffer; VertexDeclaration vertexDeclaration; int vertexOffset, instanceFrequency; } VertexBufferBinding;
 typedef struct { int size; uint8_t *data; } Buffer;
-typedef struct { VertexBufferBinding binding; int draws, litVertices, badDraws; } Device;
+typedef struct { VertexBufferBinding binding; int draws, litVertices, badDraws, liveBuffers; } Device;
 
 enum { USAGE_COLOR = 1, INDEX_32 = 1 };
 
 void *FNA3D_CreateDevice(void) { return calloc(1, sizeof(Device)); }
 
-void FNA3D_GetDrawStats(Device *device, int *draws, int *litVertices, int *badDraws)
+void FNA3D_GetDrawStats(Device *device, int *draws, int *litVertices, int *badDraws, int *liveBuffers)
 {
     *draws = device->draws;
     *litVertices = device->litVertices;
     *badDraws = device->badDraws;
+    *liveBuffers = device->liveBuffers;
 }
 
-static Buffer *gen_buffer(int size)
+static Buffer *gen_buffer(Device *device, int size)
 {
+    device->liveBuffers++;
     Buffer *buffer = malloc(sizeof(Buffer));
     buffer->size = size;
     buffer->data = calloc(1, size);
@@ -36,12 +38,12 @@ static void set_data(Device *device, Buffer *buffer, int offset, const void *dat
     memcpy(buffer->data + offset, data, length);
 }
 
-static void dispose(Buffer *buffer) { free(buffer->data); free(buffer); }
+static void dispose(Device *device, Buffer *buffer) { device->liveBuffers--; free(buffer->data); free(buffer); }
 
-void *FNA3D_GenVertexBuffer(Device *device, uint8_t dynamic, int usage, int sizeInBytes) { return gen_buffer(sizeInBytes); }
-void *FNA3D_GenIndexBuffer(Device *device, uint8_t dynamic, int usage, int sizeInBytes) { return gen_buffer(sizeInBytes); }
-void FNA3D_AddDisposeVertexBuffer(Device *device, Buffer *buffer) { dispose(buffer); }
-void FNA3D_AddDisposeIndexBuffer(Device *device, Buffer *buffer) { dispose(buffer); }
+void *FNA3D_GenVertexBuffer(Device *device, uint8_t dynamic, int usage, int sizeInBytes) { return gen_buffer(device, sizeInBytes); }
+void *FNA3D_GenIndexBuffer(Device *device, uint8_t dynamic, int usage, int sizeInBytes) { return gen_buffer(device, sizeInBytes); }
+void FNA3D_AddDisposeVertexBuffer(Device *device, Buffer *buffer) { dispose(device, buffer); }
+void FNA3D_AddDisposeIndexBuffer(Device *device, Buffer *buffer) { dispose(device, buffer); }
 
 void FNA3D_SetVertexBufferData(Device *device, Buffer *buffer, int offsetInBytes, const void *data, int elementCount, int elementSizeInBytes, int vertexStride, int options)
 {

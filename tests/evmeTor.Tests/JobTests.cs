@@ -161,6 +161,20 @@ namespace evmeTor.Tests
             before = Engine.Graphics.GraphicsDevice.DrawStats();
             level.Render();
             Assert.Equal(before.LitVertices, Engine.Graphics.GraphicsDevice.DrawStats().LitVertices);
+
+            // Painted across the seam of two chunks at node 100: the left chunk's edge takes the right chunk's
+            // colours in the same frame, so each lit node of that column is drawn twice.
+            player.Position.X = 395;
+            player.Speed = new Vector2(300, 0);
+            Step(level);
+            int lit = 0, seam = 0;
+            for (int x = 90; x < 110; x++)
+                for (int y = 10; y < 40; y++)
+                    if (Node(trail, new Vector2(x * 4, y * 4)).opacity > 0) { lit++; if (x == 100) seam++; }
+            Assert.True(seam > 0);
+            before = Engine.Graphics.GraphicsDevice.DrawStats();
+            level.Render();
+            Assert.Equal(lit + seam, Engine.Graphics.GraphicsDevice.DrawStats().LitVertices - before.LitVertices);
         }
 
         [Fact]
@@ -258,16 +272,21 @@ namespace evmeTor.Tests
         [Fact]
         public void J10_SpawnClearsTheFieldAndATransitionMovesItsRange()
         {
+            int buffers = Engine.Graphics.GraphicsDevice.DrawStats().LiveBuffers;
             Level level = LoadMap(Trail(""));
             VelocityTrail trail = Trails(level)[0];
             Player player = PlayerOf(level);
             Vector2 spawn = player.Center;
             player.Speed = new Vector2(300, 0);
             Step(level);
-            player.RemoveSelf();
-            level.Entities.UpdateLists();
-            level.Add(player);
-            level.Entities.UpdateLists();
+            void Respawn()
+            {
+                player.RemoveSelf();
+                level.Entities.UpdateLists();
+                level.Add(player);
+                level.Entities.UpdateLists();
+            }
+            Respawn();
             Assert.Equal(0f, Node(trail, spawn).opacity);
 
             // Painted at the spawn, then left behind off screen: the new room's range no longer holds it.
@@ -282,6 +301,10 @@ namespace evmeTor.Tests
             var after = Engine.Graphics.GraphicsDevice.DrawStats();
             Assert.True(after.LitVertices > before.LitVertices);
             Assert.Equal(before.BadDraws, after.BadDraws);
+
+            // The chunks the transition dropped were freed with it; the rest are freed on respawn.
+            Respawn();
+            Assert.Equal(buffers, Engine.Graphics.GraphicsDevice.DrawStats().LiveBuffers);
         }
     }
 }

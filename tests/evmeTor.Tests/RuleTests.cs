@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using Celeste;
 using Celeste.Mod.evmeTor.Backdrops;
@@ -63,6 +64,12 @@ namespace evmeTor.Tests
             ProceduralTilesetParams child = new(Xml("<grass probability=\"\"/>"), Root);
             Assert.Equal(3, child.GetInt("amount"));
             Assert.Equal(0.6f, child.GetFloat("probability", 0.6f));
+            // A machine whose locale writes decimals with a comma still reads 0.5 as a half.
+            CultureInfo culture = CultureInfo.CurrentCulture, comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+            CultureInfo.CurrentCulture = comma;
+            try { Assert.Equal(0.5f, new ProceduralTilesetParams(Xml("<sparkle probability=\"0.5\"/>"), Root).GetFloat("probability")); }
+            finally { CultureInfo.CurrentCulture = culture; }
             Assert.Equal(Root.Colors.Primary, Root.AccentColors.Primary);
 
             ProceduralTilePass grass = ProceduralTilePass.Get("grass", child);

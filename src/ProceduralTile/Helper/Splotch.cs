@@ -93,11 +93,11 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Helper {
         }
 
         internal void ApplyShadow(ProceduralTile ret, Color shadow) {
-            // Starts at 1 because each cell looks at its left and upper neighbours directly.
-            for (int x = 1; x < 8; x++) {
-                for (int y = 1; y < 8; y++) {
+            // Get treats the cells beyond the left and top edges as empty.
+            for (int x = 0; x < 8; x++) {
+                for (int y = 0; y < 8; y++) {
                     if (!mask[x, y]) {
-                        if (mask[x - 1, y] || mask[x, y - 1]) {
+                        if (Get(x - 1, y) || Get(x, y - 1)) {
                             ret.Pixels[x, y].Color = shadow;
                         }
                     }
