@@ -86,7 +86,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
                 : val + (1f - val) * shift;
         }
 
-        public static void ColorToHSL(Color color, out float hue, out float saturation, out float _lightness)
+        public static void ColorToHSL(Color color, out float hue, out float saturation, out float lightness)
         {
             // Alpha is dropped, so the palette is always opaque.
             System.Drawing.Color draw = System.Drawing.Color.FromArgb(color.R, color.G, color.B);
@@ -94,7 +94,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             // This guards against a NaN hue, which the clamp above would otherwise let through.
             if (float.IsNaN(hue)) hue = 0f;
             saturation = draw.GetSaturation();
-            _lightness = draw.GetBrightness();
+            lightness = draw.GetBrightness();
         }
 
         public static Color HSLToColor(float hue, float saturation, float lightness)
@@ -107,12 +107,11 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
                 (int)Calc.ClampedMap(saturation, 0, 1f, 1f, 240)
             );
             // The result is packed as 0x00BBGGRR: the lowest byte is red and the highest used byte
-            // is blue, so the names b and r here are swapped relative to what they hold.
-            int b = (bgr >> 0) & 255;
+            // is blue.
+            int r = (bgr >> 0) & 255;
             int g = (bgr >> 8) & 255;
-            int r = (bgr >> 16) & 255;
-            // The variables are passed swapped as well, so red ends up in the red slot.
-            return new Color(b / 255f, g / 255f, r / 255f);
+            int b = (bgr >> 16) & 255;
+            return new Color(r / 255f, g / 255f, b / 255f);
         }
     }
 }
