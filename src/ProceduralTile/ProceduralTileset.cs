@@ -56,9 +56,9 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             this.Params = genParams;
         }
 
-        private static ProceduralTile GenerateVariant(TileTypeDefinition tileDef, Random rand, List<ProceduralTilePass> passes, int tileIdx)
+        private static ProceduralTile GenerateVariant(TileTypeDefinition tileDef, Random rand, List<ProceduralTilePass> passes, int variantIndex)
         {
-            ProceduralTile pTile = new ProceduralTile(tileDef, tileIdx);
+            ProceduralTile pTile = new ProceduralTile(tileDef, variantIndex);
             foreach (var pass in passes)
             {
                 pass.TryApply(rand, pTile);
@@ -66,7 +66,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             return pTile;
         }
 
-        internal void ReadInto(Autotiler self, Autotiler.TerrainType data, XmlElement xml)
+        internal void ReadInto(Autotiler autotiler, Autotiler.TerrainType data, XmlElement xml)
         {
             // The masks in GetTileDefs have 9 cells, so the scan size must be 3x3 before GetTiles
             // allocates the masks.
@@ -76,7 +76,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             for (int i = 0; i < defs.Length; i++)
             {
                 TileTypeDefinition def = defs[i];
-                Autotiler.Tiles tiles = GetTiles(self, data, def);
+                Autotiler.Tiles tiles = GetTiles(autotiler, data, def);
                 for (int j = 0; j < Params.VariationsPerTileType; j++)
                     tiles.Textures.Add(this[j, i]);
                 tiles.HasOverlays = false;
@@ -130,11 +130,10 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             // For example, with 4 variations and 33 definitions the texture is 32x264 pixels.
             int texWidth = genParams.VariationsPerTileType * PixelsPerTile;
             int texHeight = tileDefinitions.Length * PixelsPerTile;
-            // Despite its name, this value is a pixel count, and it sizes texData.
-            int texTileCount = texWidth * texHeight;
+            int texPixelCount = texWidth * texHeight;
 
             // Get variants
-            Color[] texData = new Color[texTileCount];
+            Color[] texData = new Color[texPixelCount];
             // The seed is unseeded, so textures differ between loads.
             Random rand = new();
             for (int tileTypeIdx = 0; tileTypeIdx < tileDefinitions.Length; tileTypeIdx++)
@@ -212,28 +211,28 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             };
         }
 
-        private static Autotiler.Tiles GetTiles(Autotiler self, Autotiler.TerrainType data, TileTypeDefinition variant)
+        private static Autotiler.Tiles GetTiles(Autotiler autotiler, Autotiler.TerrainType data, TileTypeDefinition def)
         {
             Autotiler.Tiles tiles;
             // The special "center" and "padding" definitions reuse the existing Center and Padded
             // lists instead of adding a masked entry.
-            if (variant.Mask == "center")
+            if (def.Mask == "center")
             {
                 tiles = data.Center;
             }
-            else if (variant.Mask == "padding")
+            else if (def.Mask == "padding")
             {
                 tiles = data.Padded;
             }
             else
             {
-                Autotiler.Masked tiles2 = new();
-                tiles2.Mask = new byte[data.ScanWidth * data.ScanHeight];
-                tiles = tiles2.Tiles;
+                Autotiler.Masked masked = new();
+                masked.Mask = new byte[data.ScanWidth * data.ScanHeight];
+                tiles = masked.Tiles;
                 try
                 {
-                    int num = 0;
-                    string mask = variant.Mask;
+                    int cell = 0;
+                    string mask = def.Mask;
                     // The dashes and other non-letter symbols are skipped without using a cell; z
                     // also takes no cell.
                     foreach (char c in mask)
@@ -243,22 +242,22 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
                             default:
                                 if (char.IsLetter(c))
                                 {
-                                    tiles2.Mask[num++] = self.GetByteLookup(c);
+                                    masked.Mask[cell++] = autotiler.GetByteLookup(c);
                                 }
                                 break;
                             case '0':
-                                tiles2.Mask[num++] = 0;
+                                masked.Mask[cell++] = 0;
                                 break;
                             case '1':
-                                tiles2.Mask[num++] = 1;
+                                masked.Mask[cell++] = 1;
                                 break;
                             case 'x':
                             case 'X':
-                                tiles2.Mask[num++] = 2;
+                                masked.Mask[cell++] = 2;
                                 break;
                             case 'y':
                             case 'Y':
-                                tiles2.Mask[num++] = 3;
+                                masked.Mask[cell++] = 3;
                                 break;
                             case 'z':
                             case 'Z':
@@ -272,7 +271,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
                     // with the tileset ID.
                     throw new IndexOutOfRangeException($"Mask size in tileset with id '{data.ID}' is greater than the size specified by scanWidth and scanHeight (defaults to 3x3).", innerException);
                 }
-                data.Masked.Add(tiles2);
+                data.Masked.Add(masked);
             }
             return tiles;
         }
