@@ -21,13 +21,13 @@ namespace Celeste.Mod.evmeTor.ProceduralTile {
         /// Dictionary.Add throw, and a tagged type that does not derive from this class stops the
         /// scan with an exception.
         /// </summary>
-        static void ScanForPassTypes(Assembly ass = null) {
+        static void ScanForPassTypes(Assembly assembly = null) {
             if(cachedPassTypes != null) { return; }
-            if (ass == null) { ass = Assembly.GetExecutingAssembly(); }
+            if (assembly == null) { assembly = Assembly.GetExecutingAssembly(); }
 
             cachedPassTypes = new Dictionary<string, Type>();
 
-            foreach (Type item in ass.GetTypes()) {
+            foreach (Type item in assembly.GetTypes()) {
                 ProceduralTilePassIDAttribute attrib = item.GetCustomAttribute<ProceduralTilePassIDAttribute>();
                 if (attrib == null) {
                     continue;
@@ -50,14 +50,14 @@ namespace Celeste.Mod.evmeTor.ProceduralTile {
             ScanForPassTypes();
 
             if (cachedPassTypes.ContainsKey(passID)) {
-                ProceduralTilePass ret = Activator.CreateInstance(cachedPassTypes[passID]) as ProceduralTilePass;
+                ProceduralTilePass pass = Activator.CreateInstance(cachedPassTypes[passID]) as ProceduralTilePass;
                 // A pass default colour is used only when the tileset gave none of its own. This
                 // writes into the shared params object, so later passes built with the same params
                 // see the new palette.
-                if (!par.HasOwnColor && ret.DefaultColor.HasValue) { par.Colors = new ProceduralTilesetColorPalette(ret.DefaultColor.Value); }
-                if (!par.HasOwnAccent && ret.DefaultAccent.HasValue) { par.AccentColors = new ProceduralTilesetColorPalette(ret.DefaultAccent.Value); }
-                ret.Params = par;
-                return ret;
+                if (!par.HasOwnColor && pass.DefaultColor.HasValue) { par.Colors = new ProceduralTilesetColorPalette(pass.DefaultColor.Value); }
+                if (!par.HasOwnAccent && pass.DefaultAccent.HasValue) { par.AccentColors = new ProceduralTilesetColorPalette(pass.DefaultAccent.Value); }
+                pass.Params = par;
+                return pass;
             } else {
                 throw new InvalidOperationException($"'{passID}' is not a valid procedural tile pass. Use a valid pass name in your tilesets XML.");
             }
@@ -67,7 +67,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile {
         public void TryApply(System.Random random, ProceduralTile tile) {
             string mask = DefaultMask;
             // A null or empty mask means the pass applies to every tile.
-            if (string.IsNullOrEmpty(mask) || tile.Definition.SatisfiesMask(DefaultMask)) {
+            if (string.IsNullOrEmpty(mask) || tile.Definition.SatisfiesMask(mask)) {
                 Apply(random, tile);
             }
         }

@@ -51,13 +51,11 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             for (int i = 0; i < elem.Attributes.Count; i++)
             {
                 XmlAttribute attr = elem.Attributes[i];
-                string key; 
                 // Attributes with an empty value are skipped, so they inherit rather than override
                 // with an empty string.
                 if (string.IsNullOrEmpty(attr?.Name) || string.IsNullOrEmpty(attr?.Value))
                     continue;
-                else 
-                    key = attr.Name.ToLower();
+                string key = attr.Name.ToLower();
                 // Add throws if two attributes differ only in case, because both map to the same
                 // lower-cased key.
                 _rawParams.Add(key, attr.Value);

@@ -29,7 +29,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Helper {
         public Splotch(float coverage, float noise, System.Random random, int smoothingIterations = 1) {
             // Higher coverage lowers the threshold a cell must pass. Coverage 0 gives a threshold
             // of 0.9; coverage 1 gives 0.4.
-            float height = Calc.Map(coverage * coverage, 0f, 1f, 0.9f, 0.4f);
+            float threshold = Calc.Map(coverage * coverage, 0f, 1f, 0.9f, 0.4f);
 
             // Noise of 0 gives a clean diamond centred on the corner point; noise of 7 or more
             // gives pure random values.
@@ -43,7 +43,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Helper {
                     // The distance term is 1 at the chosen centre cell and falls by 1/15 for each
                     // step of Manhattan distance.
                     float val = distortion * Calc.NextFloat(random, 1f) + (1f - distortion) / 15f * (15 - Math.Abs(cornerx - x) - Math.Abs(cornery - y));
-                    mask[x, y] = val > height;
+                    mask[x, y] = val > threshold;
                     // Cells on the left, top and bottom edges keep only an 80% chance of staying
                     // on.
                     if (mask[x, y] && (!(x != 0 && y != 0 && x != 7) || y == 7)) {
@@ -82,36 +82,36 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Helper {
             return Get(x, y) ? 1 : 0;
         }
 
-        internal void Apply(ProceduralTile ret, Color color) {
+        internal void Apply(ProceduralTile tile, Color color) {
             for (int x = 0; x < 8; x++) {
                 for (int y = 0; y < 8; y++) {
                     if (mask[x, y]) {
-                        ret.Pixels[x, y].Color = color;
+                        tile.Pixels[x, y].Color = color;
                     }
                 }
             }
         }
 
-        internal void ApplyShadow(ProceduralTile ret, Color shadow) {
+        internal void ApplyShadow(ProceduralTile tile, Color shadow) {
             // Get treats the cells beyond the left and top edges as empty.
             for (int x = 0; x < 8; x++) {
                 for (int y = 0; y < 8; y++) {
                     if (!mask[x, y]) {
                         if (Get(x - 1, y) || Get(x, y - 1)) {
-                            ret.Pixels[x, y].Color = shadow;
+                            tile.Pixels[x, y].Color = shadow;
                         }
                     }
                 }
             }
         }
 
-        internal void ApplyHighlight(ProceduralTile ret, Color light) {
+        internal void ApplyHighlight(ProceduralTile tile, Color light) {
             for (int x = 0; x < 8; x++) {
                 for (int y = 0; y < 8; y++) {
                     if (Get(x, y)) {
                         if (!Get(x - 1, y) || !Get(x, y - 1)) {
                             if (!Get(x - 1, y - 1)) {
-                                ret.Pixels[x, y].Color = light;
+                                tile.Pixels[x, y].Color = light;
                             }
                         }
                     }
