@@ -15,9 +15,9 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
         protected override void Apply(Random random, ProceduralTile tile)
         {
             Color baseColor = Params.Colors.Primary;
-            Color dark = Params.Colors.Shadow;
-            Color dark2 = Params.Colors.Dark;
-            Color noisecol = Params.Colors.Shadow;
+            Color mortarColor = Params.Colors.Shadow;
+            Color bevelColor = Params.Colors.Dark;
+            Color edgeColor = Params.Colors.Shadow;
 
             for (int x = 0; x < 8; x++)
             {
@@ -27,11 +27,11 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
                     // gets a softer shade, giving a bevel.
                     if (y == 3 || y == 7 || (x == 2 && y > 3) || (x == 6 && y <= 3))
                     {
-                        tile.Pixels[x, y].Color = dark;
+                        tile.Pixels[x, y].Color = mortarColor;
                     }
                     else if (y == 2 || y == 6 || (x == 1 && y > 3) || (x == 5 && y <= 3))
                     {
-                        tile.Pixels[x, y].Color = dark2;
+                        tile.Pixels[x, y].Color = bevelColor;
                     }
                     else
                     {
@@ -43,38 +43,38 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
             // Noise
             if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[1, 4].Color = dark;
+                tile.Pixels[1, 4].Color = mortarColor;
             }
             else if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[1, 6].Color = dark;
+                tile.Pixels[1, 6].Color = mortarColor;
             }
 
             if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[5, 0].Color = dark;
+                tile.Pixels[5, 0].Color = mortarColor;
             }
             else if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[5, 2].Color = dark;
+                tile.Pixels[5, 2].Color = mortarColor;
             }
 
             if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[3, 4].Color = dark;
+                tile.Pixels[3, 4].Color = mortarColor;
             }
             else if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[3, 6].Color = dark;
+                tile.Pixels[3, 6].Color = mortarColor;
             }
 
             if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[7, 0].Color = dark;
+                tile.Pixels[7, 0].Color = mortarColor;
             }
             else if (Calc.Chance(random, 0.1f))
             {
-                tile.Pixels[7, 2].Color = dark;
+                tile.Pixels[7, 2].Color = mortarColor;
             }
 
             // Edges
@@ -82,7 +82,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
             {
                 for (int x = 0; x < 8; x++)
                 {
-                    tile.Pixels[x, 0].Color = noisecol;
+                    tile.Pixels[x, 0].Color = edgeColor;
                     // Column 6 is skipped because it is the upper course's vertical joint and
                     // already dark.
                     if (x == 6)
@@ -106,11 +106,11 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
                 // When the tile above is present, only the diagonal gaps get a corner pixel.
                 if (tile.Definition.ConUpLeft == false)
                 {
-                    tile.Pixels[0, 0].Color = noisecol;
+                    tile.Pixels[0, 0].Color = edgeColor;
                 }
                 if (tile.Definition.ConUpRight == false)
                 {
-                    tile.Pixels[7, 0].Color = noisecol;
+                    tile.Pixels[7, 0].Color = edgeColor;
                 }
             }
 
@@ -118,7 +118,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
             {
                 for (int y = 0; y < 8; y++)
                 {
-                    tile.Pixels[0, y].Color = noisecol;
+                    tile.Pixels[0, y].Color = edgeColor;
                 }
                 if (tile.Definition.ConDown == false)
                 {
@@ -130,7 +130,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
             {
                 for (int y = 0; y < 8; y++)
                 {
-                    tile.Pixels[7, y].Color = noisecol;
+                    tile.Pixels[7, y].Color = edgeColor;
                 }
                 if (tile.Definition.ConDown == false)
                 {

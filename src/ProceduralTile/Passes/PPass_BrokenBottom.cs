@@ -27,7 +27,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
                 // The base depth is 7 plus or minus 2 from the noise, then plus a random value in
                 // -1..1. Pixels at y >= height are removed, so 7 removes only row 7 and 9 or more
                 // removes nothing.
-                heights[x] = 7 + (int)Math.Round(2f * (float)SimplexNoise.Noise.Generate(x * 0.3f + offset));
+                heights[x] = 7 + (int)Math.Round(2f * SimplexNoise.Noise.Generate(x * 0.3f + offset));
                 heights[x] += Calc.Range(random, -1, 2);
                 // The colour of row 7 is saved before any cutting, so that it can be blended into
                 // the new bottom edge.

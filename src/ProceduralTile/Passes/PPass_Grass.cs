@@ -25,7 +25,7 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
             {
                 // The base depth is 5 plus the noise scaled by 3, truncated toward zero. For noise
                 // in -1..1 that gives 2..8, which is then capped at 7 rows.
-                heights[i] = 5 + (int)(3f * (float)SimplexNoise.Noise.Generate(i * 0.25f + offset));
+                heights[i] = 5 + (int)(3f * SimplexNoise.Noise.Generate(i * 0.25f + offset));
                 if (heights[i] > 7)
                     heights[i] = 7;
             }
@@ -51,23 +51,20 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes
                     // Per-pixel noise moves the band boundaries. The low factor lies in -0.2..0.6
                     // and the high factor is midway between it and 1, so light sits above primary,
                     // which sits above dark, in each column.
-                    float wiggleFactorLow = 0.2f + 0.4f * (float)SimplexNoise.Noise.Generate(Oscillate + x * 0.4f - y * 0.3f);
+                    float wiggleFactorLow = 0.2f + 0.4f * SimplexNoise.Noise.Generate(Oscillate + x * 0.4f - y * 0.3f);
                     float wiggleFactorHigh = (wiggleFactorLow + 1f) / 2f;
 
-                    if (y < (float)heights[x] * wiggleFactorLow)
+                    if (y < heights[x] * wiggleFactorLow)
                     {
                         tile.Pixels[x, y].Color = Params.AccentColors.Light;
-                        continue;
                     }
-                    else if (y > (float)heights[x] * wiggleFactorHigh)
+                    else if (y > heights[x] * wiggleFactorHigh)
                     {
                         tile.Pixels[x, y].Color = Params.AccentColors.Dark;
-                        continue;
                     }
                     else
                     {
                         tile.Pixels[x, y].Color = Params.AccentColors.Primary;
-                        continue;
                     }
                 }
             }

@@ -42,15 +42,15 @@ namespace Celeste.Mod.evmeTor.ProceduralTile.Passes {
 
             for (int x = 0; x < 8; x++) {
                 for (int y = 0; y < heights[x]; y++) {
-                    float r = 0.2f + SimplexNoise.Noise.Generate(seedValue1 + x * 0.4f - y * 0.3f) * 0.4f;
-                    float count = (r + 1) / 2;
+                    float wiggleFactorLow = 0.2f + SimplexNoise.Noise.Generate(seedValue1 + x * 0.4f - y * 0.3f) * 0.4f;
+                    float wiggleFactorHigh = (wiggleFactorLow + 1) / 2;
 
-                    // Rows above r times the height are light, rows below the midpoint between r
-                    // and the full height are dark, and the band between them uses the primary
-                    // colour.
-                    if (y < heights[x] * r) {
+                    // Rows above wiggleFactorLow times the height are light, rows below the midpoint
+                    // between it and the full height are dark, and the band between them uses the
+                    // primary colour.
+                    if (y < heights[x] * wiggleFactorLow) {
                         tile.Pixels[x, y].Color = Params.AccentColors.Light;
-                    } else if (y > heights[x] * count) {
+                    } else if (y > heights[x] * wiggleFactorHigh) {
                         tile.Pixels[x, y].Color = Params.AccentColors.Dark;
                     } else {
                         tile.Pixels[x, y].Color = Params.AccentColors.Primary;
