@@ -63,7 +63,7 @@ namespace Celeste.Mod.evmeTor.EfficientRendering
         public Mesh(int numVerts, int numIndices)
         {
             //Prepare vertex declaration
-            vertDeclaration = (Activator.CreateInstance(typeof(TVert)) as IVertexType).VertexDeclaration;
+            vertDeclaration = new TVert().VertexDeclaration;
             // Read once here. The binding built below reuses both values on every draw.
             elementCount = FNA3DHelper.VertexDeclaration_GetElementCount(vertDeclaration);
             elementsPin = FNA3DHelper.VertexDeclaration_GetElementsPin(vertDeclaration);
@@ -137,8 +137,8 @@ namespace Celeste.Mod.evmeTor.EfficientRendering
             Vector2 renderScale = new(2f / Engine.Graphics.GraphicsDevice.Viewport.Width, -2f / Engine.Graphics.GraphicsDevice.Viewport.Height);
             Matrix effectMatrix = Matrix.CreateScale(renderScale.X, renderScale.Y, 1f) * Matrix.CreateTranslation(-1f, 1f, 0f);
 
-            ((Game)Engine.Instance).GraphicsDevice.RasterizerState = RasterizerState.CullNone;
-            ((Game)Engine.Instance).GraphicsDevice.BlendState = BlendState;
+            Engine.Instance.GraphicsDevice.RasterizerState = RasterizerState.CullNone;
+            Engine.Instance.GraphicsDevice.BlendState = BlendState;
             // XNA matrices use row vectors, so the caller's matrix (the camera) is applied first
             // and the pixel-to-clip mapping second.
             effect.Parameters["World"].SetValue(matrix * effectMatrix);
@@ -150,7 +150,6 @@ namespace Celeste.Mod.evmeTor.EfficientRendering
             if (vertsDirty)
             {
                 // The whole array is uploaded, however few vertices changed.
-                int length = this._vertices.Length * vertDeclaration.VertexStride;
                 // Pinning takes the first element, so a mesh with zero vertices cannot be
                 // uploaded.
                 fixed (TVert* _vertPtr = &_vertices[0])
@@ -159,7 +158,7 @@ namespace Celeste.Mod.evmeTor.EfficientRendering
                         vertexBuffer,
                         0,
                         (IntPtr)_vertPtr,
-                        length,
+                        vertBufferSize,
                         1,
                         1,
                         SetDataOptions.None
@@ -170,14 +169,13 @@ namespace Celeste.Mod.evmeTor.EfficientRendering
             // pending index buffer updates
             if (idxsDirty)
             {
-                int length = this._indices.Length * 4;
                 fixed (int* _idxPtr = &_indices[0])
                     FNA3DHelper.FNA3D_SetIndexBufferData(
                         FNA3DHelper.GLDevice,
                         indexBuffer,
                         0,
                         (IntPtr)_idxPtr,
-                        length,
+                        indexBufferSize,
                         SetDataOptions.None
                     );
                 idxsDirty = false;
