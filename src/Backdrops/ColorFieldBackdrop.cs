@@ -14,7 +14,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
     public abstract class ColorFieldBackdrop : Backdrop
     {
         internal abstract void OnPlayerSpawn(Player player);
-        internal abstract void OnTransitionEnd(Level self, LevelData next, Vector2 direction);
+        internal abstract void OnTransitionEnd(Level level, LevelData next, Vector2 direction);
     }
 
     public class ColorFieldBackdrop<TNode> : ColorFieldBackdrop
@@ -52,8 +52,6 @@ namespace Celeste.Mod.evmeTor.Backdrops
         public override void Update(Scene scene)
         {
             base.Update(scene);
-            Level level = scene as Level;
-            Camera camera = level.Camera;
         }
 
         public override void Render(Scene scene)
@@ -71,7 +69,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
                 nodes.Clear();
         }
 
-        internal override void OnTransitionEnd(Level self, LevelData next, Vector2 direction)
+        internal override void OnTransitionEnd(Level level, LevelData next, Vector2 direction)
         {
             // Room bounds in pixels become node indices. For example, Left 640 / 4 = 160. The int
             // cast truncates toward zero for negative bounds. The chunk array is rebuilt around
@@ -136,7 +134,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
                     Chunk chunk = chunks[chunkX, chunkY];
                     if (chunk == null)
                         return new TNode();
-                    TNode node = chunks[chunkX, chunkY][x, y];
+                    TNode node = chunk[x, y];
                     return (node == null) ? new TNode() : node;
                 }
                 set
@@ -233,9 +231,8 @@ namespace Celeste.Mod.evmeTor.Backdrops
             {
                 // Base in node units is the absolute chunk times chunkSize. For example, index 0
                 // with a min of -2 gives -200.
-                Chunk chunk = chunks[chunkX, chunkY] =
+                return chunks[chunkX, chunkY] =
                     new((chunkX + minChunkXAbsolute) * chunkSize, (chunkY + minChunkYAbsolute) * chunkSize, chunkSize, cellSize);
-                return chunk;
             }
 
             /// <summary>
@@ -269,7 +266,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
                     // This must never happen! Resize again with the EXACT passed bounds instead of padding. Nothing will work if this is reached.
                     Resize(chunkXMin, chunkYMin, chunkXMax, chunkYMax);
                     GetChunkXY(xMin, yMin, out chunkXMin, out chunkYMin);
-                    GetChunkXY(xMin + newNodes.GetLength(0) - 1, yMin + newNodes.GetLength(1) - 1, out chunkXMax, out chunkYMax);
+                    GetChunkXY(xMax, yMax, out chunkXMax, out chunkYMax);
                 }
 
                 // Each chunk touching the rectangle receives the whole array and clips it to its
@@ -322,7 +319,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
                             );
                         }
                         
-                        chunk?.Render(level);
+                        chunk.Render(level);
                     }
                 }
             }
@@ -443,7 +440,6 @@ namespace Celeste.Mod.evmeTor.Backdrops
 
             internal void Apply(TNode[,] newNodes, int xMin, int yMin)
             {
-                bool newDirty = true;
                 // Exclusive ends, clipped to this chunk. newNodes is indexed relative to xMin and
                 // yMin.
                 int newMaxX = Math.Min(xMin + newNodes.GetLength(0), basePosX + size);
@@ -455,7 +451,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
                         data[x - basePosX, y - basePosY] = newNodes[x - xMin, y - yMin];
                     }
                 }
-                dirty |= newDirty;
+                dirty = true;
             }
 
             /// <summary>
@@ -515,8 +511,7 @@ namespace Celeste.Mod.evmeTor.Backdrops
                 }
 
                 // Draw
-                Matrix mtx = level.Camera.Matrix;
-                mesh.Draw(mtx);
+                mesh.Draw(level.Camera.Matrix);
             }
 
             /// <summary>
