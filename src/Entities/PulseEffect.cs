@@ -30,10 +30,10 @@ namespace Celeste.Mod.evmeTor.Entities {
             Add(new BeforeRenderHook(BeforeRender));
             PlayerHair hairInfo = player.Hair;
             // A sprite without hair gives an empty array, so only the body is drawn.
-            int num = hairInfo.Sprite.HasHair ? hairInfo.Sprite.HairCount : 0;
-            hair = new PulseEffectPlayerHairNode[num];
+            int hairCount = hairInfo.Sprite.HasHair ? hairInfo.Sprite.HairCount : 0;
+            hair = new PulseEffectPlayerHairNode[hairCount];
             hairBorderColor = hairInfo.Border * hairInfo.Alpha;
-            for (int i = 0; i < num; i++) {
+            for (int i = 0; i < hairCount; i++) {
                 hair[i].tex = hairInfo.GetHairTexture(i);
                 hair[i].pos = hairInfo.Nodes[i] - Position;
                 hair[i].color = hairInfo.GetHairColor(i);
@@ -85,17 +85,16 @@ namespace Celeste.Mod.evmeTor.Entities {
         }
 
         private void DrawImage() {
-            Vector2 hairOrig = new Vector2(5, 5);
             for (int i = 0; i < hair.Length; i++) {
                 // Four copies offset by one pixel form the hair outline, drawn before any fill.
-                hair[i].tex.Draw(hair[i].pos + new Vector2(-1, 0), hairOrig, hairBorderColor, hair[i].scale);
-                hair[i].tex.Draw(hair[i].pos + new Vector2(1, 0), hairOrig, hairBorderColor, hair[i].scale);
-                hair[i].tex.Draw(hair[i].pos + new Vector2(0, -1), hairOrig, hairBorderColor, hair[i].scale);
-                hair[i].tex.Draw(hair[i].pos + new Vector2(0, 1), hairOrig, hairBorderColor, hair[i].scale);
+                hair[i].tex.Draw(hair[i].pos + new Vector2(-1, 0), hairOrigin, hairBorderColor, hair[i].scale);
+                hair[i].tex.Draw(hair[i].pos + new Vector2(1, 0), hairOrigin, hairBorderColor, hair[i].scale);
+                hair[i].tex.Draw(hair[i].pos + new Vector2(0, -1), hairOrigin, hairBorderColor, hair[i].scale);
+                hair[i].tex.Draw(hair[i].pos + new Vector2(0, 1), hairOrigin, hairBorderColor, hair[i].scale);
             }
             // Fill is drawn from the tail toward the head, so the front node ends up on top.
             for (int j = hair.Length - 1; j >= 0; j--) {
-                hair[j].tex.Draw(hair[j].pos, hairOrig, hair[j].color, hair[j].scale);
+                hair[j].tex.Draw(hair[j].pos, hairOrigin, hair[j].color, hair[j].scale);
             }
             playerTex.Draw(playerTexPos, Vector2.Zero, Color.White, playerTexScale);
         }
