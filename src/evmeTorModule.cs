@@ -284,8 +284,7 @@ namespace Celeste.Mod.evmeTor
         {
             if (tileset is ProceduralTileset pTileset)
             {
-                Autotiler.TerrainType parsedTerrainType = data as Autotiler.TerrainType;
-                pTileset.ReadInto(self, parsedTerrainType, xml);
+                pTileset.ReadInto(self, data as Autotiler.TerrainType, xml);
                 return;
             }
             orig(self, data, tileset, xml);
