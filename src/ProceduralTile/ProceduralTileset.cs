@@ -216,11 +216,11 @@ namespace Celeste.Mod.evmeTor.ProceduralTile
             Autotiler.Tiles tiles;
             // The special "center" and "padding" definitions reuse the existing Center and Padded
             // lists instead of adding a masked entry.
-            if (def.Mask == "center")
+            if (def.IsCenter)
             {
                 tiles = data.Center;
             }
-            else if (def.Mask == "padding")
+            else if (def.IsPadding)
             {
                 tiles = data.Padded;
             }
