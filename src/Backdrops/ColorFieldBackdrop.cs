@@ -49,11 +49,6 @@ namespace Celeste.Mod.evmeTor.Backdrops
             nodes = new BoundlessMap(granularityX, granularityY, CellSize);
         }
 
-        public override void Update(Scene scene)
-        {
-            base.Update(scene);
-        }
-
         public override void Render(Scene scene)
         {
             base.Render(scene);
